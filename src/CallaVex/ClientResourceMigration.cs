@@ -2,7 +2,7 @@
  * Removes interface assets listed in a fixed retirement table, but only for an update manifest
  * whose signature verifies against the embedded key and whose file list ships every listed
  * replacement and none of the old paths. Run first requires that manifest, no client process
- * running from the directory, and a Match audit of the executable and of every replacement. Only
+ * running from the directory, and a Healthy audit of the executable and of every replacement. Only
  * then does it delete each old file that still carries its recorded hash, and afterwards it
  * removes emptied folders beneath Data/Interface. GetRetiredFiles and IsRetired expose the same
  * table to other callers, again only for an authenticated manifest. Every filesystem path is
@@ -224,10 +224,10 @@ namespace CallaVex
             {
                 Dictionary<string, UpdateManifestFile> files = GetAuthenticatedReplacementFiles(manifest);
                 // The null check comes first so that files is never indexed after authentication
-                // fails. jalvalor.exe is known to be in files, and it must audit as Match with no
+                // fails. jalvalor.exe is known to be in files, and it must audit as Healthy with no
                 // client running from this directory before anything is touched.
                 if (files == null || string.IsNullOrEmpty(clientDirectory) || JalvalorClientProcessGuard.IsAnyClientRunning(clientDirectory) ||
-                    FullClientSecurity.AuditFile(clientDirectory, files["jalvalor.exe"]) != FullClientSecurity.FileState.Match)
+                    FullClientSecurity.AuditFile(clientDirectory, files["jalvalor.exe"]) != ManagedFileStatus.Healthy)
                 {
                     return;
                 }
@@ -238,7 +238,7 @@ namespace CallaVex
                 {
                     if (Resources[index].NewPath != null &&
                         FullClientSecurity.AuditFile(clientDirectory, files[Resources[index].NewPath]) !=
-                        FullClientSecurity.FileState.Match)
+                        ManagedFileStatus.Healthy)
                     {
                         return;
                     }
@@ -267,7 +267,7 @@ namespace CallaVex
                         // The path is resolved again just before File.Delete, so a reparse point
                         // that appeared during the audit still stops the deletion.
                         if (FullClientSecurity.AuditFile(clientDirectory, expected) ==
-                            FullClientSecurity.FileState.Match && GetSafeChildPath(clientDirectory, resource.OldPath) != null)
+                            ManagedFileStatus.Healthy && GetSafeChildPath(clientDirectory, resource.OldPath) != null)
                         {
                             File.Delete(old);
                         }

@@ -108,7 +108,7 @@ namespace CallaVex {
    try{
     string manifestFile=SafeLocal(root,Prefix(locale)+"language.manifest");
     LanguageManifest manifest=Parse(File.ReadAllText(manifestFile,new UTF8Encoding(false,true)),locale);
-    foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=FullClientSecurity.ClientFileStatus.Verified)return false;
+    foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=ManagedFileStatus.Healthy)return false;
     return true;
    }catch{return false;}
   }
@@ -126,7 +126,7 @@ namespace CallaVex {
    // invalid one is ignored, and only the rollback error escapes the catch.
    if(File.Exists(localManifest)){LanguageManifest current;try{current=Parse(File.ReadAllText(localManifest),locale);if(new Version(manifest.Version)<new Version(current.Version))throw new InvalidOperationException("Language version rollback rejected.");}catch(InvalidOperationException){throw;}catch{}}
    var toInstall=new List<UpdateManifestFile>();
-   foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=FullClientSecurity.ClientFileStatus.Verified)toInstall.Add(file);
+   foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=ManagedFileStatus.Healthy)toInstall.Add(file);
    if(toInstall.Count>0&&JalvalorClientProcessGuard.IsAnyClientRunning(root))throw new IOException(LauncherText.Get("Feche todas as janelas do jogo para mudar o idioma."));
    string stageRelative="Common/Languages/language-stage-"+Guid.NewGuid().ToString("N"),stage=SafeLocal(root,stageRelative);
    Directory.CreateDirectory(stage);var applied=new List<string>();
@@ -152,7 +152,7 @@ namespace CallaVex {
      File.Copy(SafeLocal(stage,"new/"+file.Path),target,true);
     }
     // Every manifest file is audited, not just the ones replaced.
-    foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=FullClientSecurity.ClientFileStatus.Verified)throw new IOException("Language verification failed after installation.");
+    foreach(UpdateManifestFile file in manifest.Files)if(FullClientSecurity.AuditFile(root,file)!=ManagedFileStatus.Healthy)throw new IOException("Language verification failed after installation.");
     Directory.CreateDirectory(Path.GetDirectoryName(localManifest));
     // The manifest is written last, through a temp file, and only after all files verify, so a
     // failed install never leaves a manifest for files that are not in place.

@@ -448,13 +448,18 @@ namespace CallaVex
 			}
 		}
 
-		private static bool VerifyUpdateSignature(string targetDir, int schemaVersion, string version, string sha256, long packageSize, string filesSha256, string signatureText)
+		internal static bool VerifyUpdateSignature(string targetDir, int schemaVersion, string version, string sha256, long packageSize, string filesSha256, string signatureText)
+		{
+			return TrustedUpdateKey.Verify(BuildUpdateSignaturePayload(schemaVersion, version, sha256, packageSize, filesSha256), signatureText);
+		}
+
+		internal static string BuildUpdateSignaturePayload(int schemaVersion, string version, string sha256, long packageSize, string filesSha256)
 		{
 			// Hashes are lowercased and the version trimmed, so differences in case or surrounding
 			// spaces in the arguments do not change the signed message. Lines are joined with "\n"
 			// in the order schema, version, package hash, size, file-list hash.
 			string message = "JALVALOR-UPDATE\n" + schemaVersion.ToString(CultureInfo.InvariantCulture) + "\n" + (version ?? "").Trim() + "\n" + (sha256 ?? "").ToLowerInvariant() + "\n" + packageSize.ToString(CultureInfo.InvariantCulture) + "\n" + (filesSha256 ?? "").ToLowerInvariant();
-			return TrustedUpdateKey.Verify(message, signatureText);
+			return message;
 		}
 
 		private static long ExtractArchiveSafely(string packagePath, string extractDir)
