@@ -33,8 +33,8 @@ namespace DradeNor
         /// </summary>
         public static readonly CriticalFileSpec[] CriticalFiles = new CriticalFileSpec[]
         {
-            new CriticalFileSpec("jalvalor.exe", 10427392L, "19c482205a3bcb97417c3e6d88c35f17453299a3f4348c99873caa355b4757c7"),
-            new CriticalFileSpec("Data/core.pak", 232774L, "49982e0c693a07f939b637b522093f9d2bfff88eae59fc5c9b76f5396aa60908")
+            new CriticalFileSpec("jalvalor.exe", 5120L, "a3bb6f9369ead3b8745f97a2c88d79b0f54b165e976822b8a593aec9d313bd6e"),
+            new CriticalFileSpec("Data/core.pak", 35L, "76874dc83f1c40a0682dff1e9e1badde357be43f62b49b715dbb8e2cb8e914e8")
         };
     }
 }
