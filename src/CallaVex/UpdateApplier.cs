@@ -539,9 +539,16 @@ namespace CallaVex
 			{
 				using (Process process = Process.GetProcessById(parentPid))
 				{
-					if (!process.WaitForExit(60000))
+					// Mono returns from WaitForExit at once for a process it did not start, so the
+					// wait is repeated until the 60 seconds have passed.
+					Stopwatch waited = Stopwatch.StartNew();
+					while (!process.WaitForExit(1000))
 					{
-						throw new TimeoutException(LauncherText.Get("O launcher não foi encerrado a tempo de aplicar a atualização."));
+						if (waited.ElapsedMilliseconds >= 60000)
+						{
+							throw new TimeoutException(LauncherText.Get("O launcher não foi encerrado a tempo de aplicar a atualização."));
+						}
+						Thread.Sleep(200);
 					}
 				}
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -58,9 +59,13 @@ namespace Launcher.Tests
                 Assert.Equal("Atualização validada. Aplicando...", form.statusLabel.Text);
             }
             Assert.Equal("--apply-update", arguments[0]);
-            arguments[3] = int.MaxValue.ToString();
             arguments[4] = TestSite.RestartScript(client);
-            TestSite.RunRunner(Path.Combine(Path.GetDirectoryName(arguments[1]), "jalvalor-update-runner.exe"), arguments);
+            using (Process launcher = Process.Start("sleep", "2"))
+            {
+                arguments[3] = launcher.Id.ToString();
+                TestSite.RunRunner(Path.Combine(Path.GetDirectoryName(arguments[1]), "jalvalor-update-runner.exe"), arguments);
+                Assert.True(launcher.HasExited);
+            }
 
             Assert.Equal(original, File.ReadAllBytes(pak));
             Assert.False(File.Exists(arguments[1]));
