@@ -32,7 +32,9 @@ if [ ! -f "$state/ca.crt" ]; then
 fi
 if ! cmp -s "$state/ca.crt" /usr/local/share/ca-certificates/jalvalor-dev-ca.crt; then
   cp "$state/ca.crt" /usr/local/share/ca-certificates/jalvalor-dev-ca.crt
-  update-ca-certificates >/dev/null 2>&1
+  update-ca-certificates --fresh >/dev/null 2>&1
+  # A CA that replaces an earlier one under the same name reaches Mono's store only this way.
+  if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt; fi
 fi
 grep -qE "^127\.0\.0\.1[[:space:]]+$name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 cat > "$state/nginx.conf" <<CONF
