@@ -1,5 +1,3 @@
-using System;
-
 namespace CallaVex
 {
     /// <summary>
@@ -62,31 +60,18 @@ namespace CallaVex
         public static readonly string[] Items = { "800x600", "1024x768", "1280x720", "1280x1024", "1366x768", "1600x900", "1920x1080" };
         public const int DefaultIndex = 1;
 
-        /// <summary>
-        /// The lists of versions 0 and 1, in their own order.
-        /// </summary>
-        private static readonly string[][] OldItems =
-        {
-            new[] { "640x480", "800x600", "1024x768", "1280x1024" },
-            new[] { "800x600", "1024x768", "1280x1024", "1366x768", "1920x1080" }
-        };
-
         public static int NormalizeIndex(int index)
         {
             return index >= 0 && index < Items.Length ? index : DefaultIndex;
         }
 
         /// <summary>
-        /// Maps an index of an older list to the entry of the same width and height in the current
-        /// list; a size the current list lacks, or an unknown list, gives the default entry.
+        /// Keeps an index stored with the current list version; an index of any other version names
+        /// an entry of a list this launcher does not know, so it gives the default entry.
         /// </summary>
         public static int MigrateIndex(int index, int listVersion)
         {
-            if (listVersion == Version)
-                return NormalizeIndex(index);
-            if (listVersion < 0 || listVersion >= OldItems.Length || index < 0 || index >= OldItems[listVersion].Length)
-                return DefaultIndex;
-            return NormalizeIndex(Array.IndexOf(Items, OldItems[listVersion][index]));
+            return listVersion == Version ? NormalizeIndex(index) : DefaultIndex;
         }
     }
 }

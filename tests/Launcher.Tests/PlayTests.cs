@@ -115,12 +115,12 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void OldResolutionIndexesMapToTheSameSize()
+        public void ResolutionIndexOfAnUnknownListOrOutOfRangeLoadsTheDefault()
         {
-            Assert.Equal("1024x768", ClientResolutions.Items[ClientResolutions.MigrateIndex(2, 0)]);
-            Assert.Equal("1366x768", ClientResolutions.Items[ClientResolutions.MigrateIndex(3, 1)]);
-            Assert.Equal(ClientResolutions.DefaultIndex, ClientResolutions.MigrateIndex(0, 0));
-            Assert.Equal(ClientResolutions.DefaultIndex, ClientResolutions.NormalizeIndex(99));
+            ProfileStore store = new ProfileStore();
+            File.WriteAllText(ProfileFile, "[Janela1]\nResolutionIndex=3\n[Janela2]\nResolutionIndex=99\nResolutionListVersion=2\n");
+            Assert.Equal(ClientResolutions.DefaultIndex, store.Load(1).ResolutionIndex);
+            Assert.Equal(ClientResolutions.DefaultIndex, store.Load(2).ResolutionIndex);
         }
     }
 }

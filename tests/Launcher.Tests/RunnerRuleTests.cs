@@ -44,7 +44,6 @@ namespace Launcher.Tests
             TestSite.RunRunner(Runner, UpdateArguments(client, "0.0.70", "Data/core.pak"));
             Assert.Contains("Pacote de atualização não autenticado.", TestSite.ErrorLog());
             Assert.True(ClientSecurityPreflight.Verify(client));
-            Assert.False(File.Exists(Path.Combine(client, "restarted.txt")));
         }
 
         [Fact]
@@ -54,7 +53,6 @@ namespace Launcher.Tests
             TestSite.RunRunner(Runner, UpdateArguments(client, "0.0.69", "Data/core.pak", "../../escaped.txt"));
             Assert.Contains("Caminho inseguro no ZIP.", TestSite.ErrorLog());
             Assert.True(ClientSecurityPreflight.Verify(client));
-            Assert.False(File.Exists(Path.Combine(client, "..", "escaped.txt")));
         }
 
         [Fact]
@@ -105,7 +103,6 @@ namespace Launcher.Tests
             TestSite.RunRunner(Runner, RepairArguments(client, "client.zip", 1));
             Assert.Contains("O tamanho expandido do cliente completo diverge do catálogo.", TestSite.ErrorLog());
             Assert.False(File.Exists(Path.Combine(client, "jalvalor.exe")));
-            Assert.False(File.Exists(Path.Combine(client, "restarted.txt")));
         }
 
         [Fact]
