@@ -131,9 +131,9 @@ namespace CallaVex
 
         /// <summary>
         /// Each entry adds "path\nsize\nsha256\n", using the normalized path and a lower-case hash,
-        /// after a case-insensitive sort by path. Input order and hash case therefore do not change
-        /// the result. Any null, unsafe, zero-size or repeated entry returns "", which callers
-        /// treat as failure.
+        /// after a case-insensitive sort by that path. Input order, separator spelling and hash case
+        /// therefore do not change the result. Any null, unsafe, zero-size or repeated entry
+        /// returns "", which callers treat as failure.
         /// </summary>
         public static string ComputeFilesSha256(IList<UpdateManifestFile> sourceFiles)
         {
@@ -145,7 +145,7 @@ namespace CallaVex
                 files.Add(sourceFiles[i]);
             // Sorts a copy, so the caller's list keeps its order.
             files.Sort(delegate(UpdateManifestFile left, UpdateManifestFile right) {
-                return string.Compare(left == null ? "" : left.Path, right == null ? "" : right.Path, StringComparison.OrdinalIgnoreCase);
+                return string.Compare((left == null ? "" : left.Path ?? "").Replace('\\', '/'), (right == null ? "" : right.Path ?? "").Replace('\\', '/'), StringComparison.OrdinalIgnoreCase);
             });
 
             StringBuilder builder = new StringBuilder();
