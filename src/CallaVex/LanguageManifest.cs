@@ -1,6 +1,3 @@
-using System;
-using System.Security.Cryptography;
-
 namespace CallaVex {
 /// <summary>
 /// One locale's update manifest. Files starts empty and is never reassigned.

@@ -1,14 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.IO.Compression;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Security.Permissions;
-using System.Security.AccessControl;
-using System.Windows.Forms;
 
 namespace CallaVex {
     /// <summary>

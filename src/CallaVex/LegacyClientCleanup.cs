@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 
 namespace CallaVex

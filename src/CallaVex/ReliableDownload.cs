@@ -1,9 +1,7 @@
 using System;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Threading;
 
 namespace CallaVex {

@@ -3,7 +3,6 @@
  * strings, and a table of critical files, each given as a relative path, an exact byte size and a
  * hex SHA-256 digest.
  */
-using System.Security.Cryptography;
 
 namespace DradeNor
 {
