@@ -137,11 +137,11 @@ namespace CallaVex
             // Recomputing the file-list digest and comparing it with FilesSha256 ties the list to
             // the signed payload below, because any changed entry changes the digest, which then
             // no longer equals the signed value.
-            if (manifest == null || manifest.SchemaVersion != 2 ||
+            if (manifest == null || manifest.SchemaVersion != UpdateApplier.UpdateSchemaVersion ||
                 !Version.TryParse(manifest.Version, out manifestVersion) || manifestVersion < new Version(0, 0, 14) ||
-                manifest.PackageSize <= 0L || manifest.PackageSize > 8L * 1024L * 1024L * 1024L ||
+                manifest.PackageSize <= 0L || manifest.PackageSize > FullClientSecurity.MaxPackageBytes ||
                 !Regex.IsMatch(manifest.Sha256 ?? "", "^[a-fA-F0-9]{64}$") ||
-                manifest.Files == null || manifest.Files.Count == 0 || manifest.Files.Count > 25000 ||
+                manifest.Files == null || manifest.Files.Count == 0 || manifest.Files.Count > FullClientSecurity.MaxFiles ||
                 !Regex.IsMatch(manifest.FilesSha256 ?? "", "^[a-fA-F0-9]{64}$") ||
                 !string.Equals(FullClientSecurity.ComputeFilesSha256(manifest.Files),
                     manifest.FilesSha256, StringComparison.OrdinalIgnoreCase))

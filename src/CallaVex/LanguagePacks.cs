@@ -12,7 +12,7 @@ using NorviRex;
 namespace CallaVex {
  static class LanguagePacks {
   internal const string RegistryPath=@"Software\JALVALOR\Season2_5\Config";
-  internal const string DownloadRoot="https://downloads.example/languages/";
+  internal const string DownloadRoot="https://"+FullClientSecurity.DownloadHost+"/languages/";
   const long MaxFileBytes=64L*1024*1024, MaxPackBytes=256L*1024*1024;
   static string selected=ReadSelection();
   public static string Selected{get{return selected;}}
@@ -82,7 +82,7 @@ namespace CallaVex {
    return full;
   }
   static byte[] Download(Uri uri,long limit,long exact){
-   if(uri.Scheme!="https"||uri.Host!="downloads.example"||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Fragment.Length!=0||!uri.AbsolutePath.StartsWith("/languages/",StringComparison.Ordinal))throw new IOException("Unauthorized language address.");
+   if(uri.Scheme!="https"||uri.Host!=FullClientSecurity.DownloadHost||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Fragment.Length!=0||!uri.AbsolutePath.StartsWith("/languages/",StringComparison.Ordinal))throw new IOException("Unauthorized language address.");
    HttpWebRequest request=(HttpWebRequest)WebRequest.Create(uri);
    request.AllowAutoRedirect=false;request.Timeout=30000;request.ReadWriteTimeout=30000;request.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);request.UserAgent="JALVALOR Languages/2";
    using(HttpWebResponse response=(HttpWebResponse)request.GetResponse()){

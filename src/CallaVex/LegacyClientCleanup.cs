@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using DradeNor;
 
 namespace CallaVex
 {
@@ -76,7 +77,7 @@ namespace CallaVex
             string legacyKey = GetSafeChildPath(root, "update-public-key.xml");
             string currentKey = GetSafeChildPath(
                 root,
-                "Data/Configs/System/update-public-key.xml".Replace('/', Path.DirectorySeparatorChar));
+                ReleaseIntegrity.UpdatePublicKeyRelativePath.Replace('/', Path.DirectorySeparatorChar));
             if (legacyKey == null || currentKey == null)
                 return;
 

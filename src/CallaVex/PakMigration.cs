@@ -58,7 +58,7 @@ internal static class PakMigration {
         // Entries use the catalog's "Data/name.pak" form with forward slashes, compared
         // case-insensitively against the relative paths built from disk.
         HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        keep.Add("Data/catalog.pak");
+        keep.Add(NorviRex.ClientFileCatalog.RelativePath);
         foreach (NorviRex.ClientFileRecord record in manifest.Files) {
             if (record.Path.StartsWith("Data/", StringComparison.OrdinalIgnoreCase)) {
                 // Only flat .pak files directly under Data are accepted. Anything else means the

@@ -62,9 +62,9 @@ namespace CallaVex
             Dictionary<string, string> values = new Dictionary<string, string>();
             values["Login"] = profile.Login ?? "";
             values["ResolutionIndex"] = ClientResolutions.NormalizeIndex(profile.ResolutionIndex).ToString();
-            // Written on every save so that a later Load passes 2 to MigrateIndex along with this
-            // index.
-            values["ResolutionListVersion"] = 2.ToString();
+            // Written on every save so that a later Load passes the current list version to
+            // MigrateIndex along with this index.
+            values["ResolutionListVersion"] = ClientResolutions.Version.ToString();
             values["ScreenMode"] = profile.ScreenMode.ToString();
             values["ColorDepth"] = profile.ColorDepth.ToString();
             values["SoundOn"] = profile.SoundOn ? "1" : "0";

@@ -101,7 +101,7 @@ internal static class ReliableDownload {
             long offset, Uri uri, Action<long> progress) {
         // A resume must return 206 and a fresh download 200. An unknown ContentLength (-1) skips
         // the length check, but the byte count is still enforced while copying.
-        if ((int)response.StatusCode != (offset > 0 ? 206 : 200) ||
+        if (response.StatusCode != (offset > 0 ? HttpStatusCode.PartialContent : HttpStatusCode.OK) ||
             (response.ContentLength >= 0 && response.ContentLength != size - offset) ||
             (offset > 0 && !ValidRange(response.Headers[HttpResponseHeader.ContentRange], offset, size))) {
             throw new InvalidDataException("O servidor retornou um intervalo ou tamanho diferente do catalogo.");

@@ -108,7 +108,7 @@ namespace CallaVex
 	}
 	internal static class UpdateApplier
 	{
-		private const int UpdateSchemaVersion = 2;
+		internal const int UpdateSchemaVersion = 2;
 
 		/// <summary>
 		/// 8 GiB (2^33 bytes). This caps the sum of declared entry sizes in any archive and, for a
@@ -337,7 +337,7 @@ namespace CallaVex
 				long expandedSize;
 				FullClientManifest manifest = new FullClientManifest();
 				if (!int.TryParse(schemaVersionText, NumberStyles.None, CultureInfo.InvariantCulture, out schemaVersion) ||
-					schemaVersion != 1 ||
+					schemaVersion != FullClientSecurity.SchemaVersion ||
 					!long.TryParse(expectedSizeText, NumberStyles.None, CultureInfo.InvariantCulture, out expectedSize) ||
 					!long.TryParse(expandedSizeText, NumberStyles.None, CultureInfo.InvariantCulture, out expandedSize) ||
 					expectedSize <= 0L || expectedSize > MaxExpandedBytes ||

@@ -61,7 +61,7 @@ internal static class Publisher
         File.WriteAllText(Path.Combine(site, "client-manifest.json"), new JavaScriptSerializer().Serialize(full));
 
         UpdateManifest update = new UpdateManifest();
-        update.SchemaVersion = 2;
+        update.SchemaVersion = UpdateApplier.UpdateSchemaVersion;
         update.Version = version;
         update.PackageFile = "update-" + version + ".zip";
         update.PackageUrl = Site + "updates/" + update.PackageFile;
