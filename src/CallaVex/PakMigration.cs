@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using NorviRex;
 
 namespace CallaVex {
 /// <summary>
@@ -53,13 +54,12 @@ internal static class PakMigration {
         if (!File.Exists(Path.Combine(data, "catalog.pak"))) {
             throw new IOException("Conclua o download do cliente .pak antes de jogar.");
         }
-        NorviRex.ClientFileCatalog manifest =
-            NorviRex.ClientFileCatalog.Load(root);
+        ClientFileCatalog manifest = ClientFileCatalog.Load(root);
         // Entries use the catalog's "Data/name.pak" form with forward slashes, compared
         // case-insensitively against the relative paths built from disk.
         HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        keep.Add(NorviRex.ClientFileCatalog.RelativePath);
-        foreach (NorviRex.ClientFileRecord record in manifest.Files) {
+        keep.Add(ClientFileCatalog.RelativePath);
+        foreach (ClientFileRecord record in manifest.Files) {
             if (record.Path.StartsWith("Data/", StringComparison.OrdinalIgnoreCase)) {
                 // Only flat .pak files directly under Data are accepted. Anything else means the
                 // catalog doesn't describe the .pak client.
@@ -70,10 +70,10 @@ internal static class PakMigration {
                 keep.Add(record.Path);
             }
         }
-        foreach (string optional in NorviRex.PlayerPakLayout.OptionalLanguagePaks) {
+        foreach (string optional in PlayerPakLayout.OptionalLanguagePaks) {
             keep.Add(optional);
         }
-        foreach (string required in NorviRex.PlayerPakLayout.Required) {
+        foreach (string required in PlayerPakLayout.Required) {
             if (required.StartsWith("data/") && !keep.Contains(required)) {
                 throw new InvalidDataException("Pacote obrigatorio ausente: " + required);
             }
@@ -99,11 +99,11 @@ internal static class PakMigration {
         }
         // Every catalog file must match its size and SHA-256 before anything is moved. Any
         // mismatch leaves the old files untouched.
-        foreach (NorviRex.ClientFileRecord record in manifest.Files) {
+        foreach (ClientFileRecord record in manifest.Files) {
             string full = Path.Combine(root, record.Path.Replace('/', Path.DirectorySeparatorChar));
             NoLinks(full);
             if (!File.Exists(full) || new FileInfo(full).Length != record.Size ||
-                NorviRex.ClientFileCatalog.Hash(full) != record.Sha256) {
+                ClientFileCatalog.Hash(full) != record.Sha256) {
                 throw new CryptographicException("Limpeza adiada: arquivo novo ausente ou danificado: " +
                     record.Path);
             }

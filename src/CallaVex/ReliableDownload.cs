@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Cache;
 using System.Threading;
 
 namespace CallaVex {
@@ -54,8 +55,7 @@ internal static class ReliableDownload {
                 request.Timeout = 30000;
                 request.ReadWriteTimeout = 30000;
                 request.UserAgent = "JALVALOR Updater";
-                request.CachePolicy = new System.Net.Cache
-                    .RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+                request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                 if (offset > 0) request.AddRange(offset);
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                     if (response.ResponseUri != uri) {
@@ -69,8 +69,7 @@ internal static class ReliableDownload {
                         request.Timeout = 30000;
                         request.ReadWriteTimeout = 30000;
                         request.UserAgent = "JALVALOR Updater";
-                        request.CachePolicy = new System.Net.Cache
-                            .RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+                        request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                         using (HttpWebResponse fresh = (HttpWebResponse)request.GetResponse()) {
                             if (fresh.ResponseUri != uri) {
                                 throw new InvalidDataException("Redirecionamento de download nao autorizado.");

@@ -6,10 +6,12 @@
  * become a false result rather than an exception.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CallaVex
 {
@@ -53,8 +55,7 @@ namespace CallaVex
                             value.IndexOf("<RSAKeyValue>", StringComparison.Ordinal) < 0 ||
                             value.IndexOf("<Modulus>", StringComparison.Ordinal) < 0 ||
                             value.IndexOf("<Exponent>", StringComparison.Ordinal) < 0 ||
-                            System.Text.RegularExpressions.Regex.IsMatch(value, "<(D|P|Q|DP|DQ|InverseQ)>",
-                                System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+                            Regex.IsMatch(value, "<(D|P|Q|DP|DQ|InverseQ)>", RegexOptions.CultureInvariant))
                         {
                             throw new CryptographicException("A raiz de confiança incorporada é inválida.");
                         }
@@ -126,7 +127,6 @@ namespace CallaVex
         public long ExpandedSize;
         public string FilesSha256;
         public string Signature;
-        public System.Collections.Generic.List<UpdateManifestFile> Files =
-            new System.Collections.Generic.List<UpdateManifestFile>();
+        public List<UpdateManifestFile> Files = new List<UpdateManifestFile>();
     }
 }

@@ -231,7 +231,7 @@ namespace CallaVex
 				// Paths are checked before waiting for the parent. On an unauthorized path no
 				// launcher is restarted, because pathsValidated stays false.
 				packagePath = Path.GetFullPath(packagePath);
-				targetDir = (Path.GetFullPath(targetDir)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+				targetDir = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 				launcherPath = Path.GetFullPath(launcherPath);
 				string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALVALOR", "updates");
 				if (!IsPathInside(packagePath, root) || !string.Equals(Path.GetDirectoryName(launcherPath), targetDir, StringComparison.OrdinalIgnoreCase))
@@ -322,7 +322,7 @@ namespace CallaVex
 			try
 			{
 				packagePath = Path.GetFullPath(packagePath);
-				targetDir = (Path.GetFullPath(targetDir)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+				targetDir = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 				launcherPath = Path.GetFullPath(launcherPath);
 				string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALVALOR", "updates");
 				if (!IsPathInside(packagePath, root) || !string.Equals(Path.GetDirectoryName(launcherPath), targetDir, StringComparison.OrdinalIgnoreCase))
@@ -458,8 +458,7 @@ namespace CallaVex
 			// Hashes are lowercased and the version trimmed, so differences in case or surrounding
 			// spaces in the arguments do not change the signed message. Lines are joined with "\n"
 			// in the order schema, version, package hash, size, file-list hash.
-			string message = "JALVALOR-UPDATE\n" + schemaVersion.ToString(CultureInfo.InvariantCulture) + "\n" + (version ?? "").Trim() + "\n" + (sha256 ?? "").ToLowerInvariant() + "\n" + packageSize.ToString(CultureInfo.InvariantCulture) + "\n" + (filesSha256 ?? "").ToLowerInvariant();
-			return message;
+			return "JALVALOR-UPDATE\n" + schemaVersion.ToString(CultureInfo.InvariantCulture) + "\n" + (version ?? "").Trim() + "\n" + (sha256 ?? "").ToLowerInvariant() + "\n" + packageSize.ToString(CultureInfo.InvariantCulture) + "\n" + (filesSha256 ?? "").ToLowerInvariant();
 		}
 
 		private static long ExtractArchiveSafely(string packagePath, string extractDir)
