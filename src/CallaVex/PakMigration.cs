@@ -54,12 +54,12 @@ internal static class PakMigration {
         if (!File.Exists(Path.Combine(data, "catalog.pak"))) {
             throw new IOException("Conclua o download do cliente .pak antes de jogar.");
         }
-        ClientFileCatalog manifest = ClientFileCatalog.Load(root);
+        ClientFileCatalog catalog = ClientFileCatalog.Load(root);
         // Entries use the catalog's "Data/name.pak" form with forward slashes, compared
         // case-insensitively against the relative paths built from disk.
         HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         keep.Add(ClientFileCatalog.RelativePath);
-        foreach (ClientFileRecord record in manifest.Files) {
+        foreach (ClientFileRecord record in catalog.Files) {
             if (record.Path.StartsWith("Data/", StringComparison.OrdinalIgnoreCase)) {
                 // Only flat .pak files directly under Data are accepted. Anything else means the
                 // catalog doesn't describe the .pak client.
@@ -78,11 +78,11 @@ internal static class PakMigration {
                 throw new InvalidDataException("Pacote obrigatorio ausente: " + required);
             }
         }
-        List<string> obsolete = new List<string>();
+        List<string> dataFiles = new List<string>();
         List<string> dirs = new List<string>();
-        Collect(data, obsolete, dirs);
+        Collect(data, dataFiles, dirs);
         List<string> stale = new List<string>();
-        foreach (string file in obsolete) {
+        foreach (string file in dataFiles) {
             string relative = file.Substring(root.Length + 1).Replace('\\', '/');
             if (!keep.Contains(relative)) stale.Add(file);
         }
@@ -99,7 +99,7 @@ internal static class PakMigration {
         }
         // Every catalog file must match its size and SHA-256 before anything is moved. Any
         // mismatch leaves the old files untouched.
-        foreach (ClientFileRecord record in manifest.Files) {
+        foreach (ClientFileRecord record in catalog.Files) {
             string full = Path.Combine(root, record.Path.Replace('/', Path.DirectorySeparatorChar));
             NoLinks(full);
             if (!File.Exists(full) || new FileInfo(full).Length != record.Size ||

@@ -28,7 +28,7 @@ namespace CallaVex
 
             // Recovery mode needs exactly one argument equal to "--update-recovery", in any letter
             // case. Any other argument list leaves it false.
-            bool wasElevatedForUpdateRecovery =
+            bool updateRecovery =
                 args != null &&
                 args.Length == 1 &&
                 string.Equals(args[0], "--update-recovery", StringComparison.OrdinalIgnoreCase);
@@ -47,7 +47,7 @@ namespace CallaVex
 
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
-                    Application.Run(new LauncherForm(wasElevatedForUpdateRecovery));
+                    Application.Run(new LauncherForm(updateRecovery));
                 }
                 finally
                 {

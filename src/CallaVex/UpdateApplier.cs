@@ -628,9 +628,9 @@ namespace CallaVex
 			files.Sort(delegate(string left, string right) {
 				string leftRelative = Path.GetFullPath(left).Substring(sourceRoot.Length).Replace('\\', '/');
 				string rightRelative = Path.GetFullPath(right).Substring(sourceRoot.Length).Replace('\\', '/');
-				bool leftRunner = string.Equals(leftRelative, "launcher.exe", StringComparison.OrdinalIgnoreCase);
-				bool rightRunner = string.Equals(rightRelative, "launcher.exe", StringComparison.OrdinalIgnoreCase);
-				if (leftRunner != rightRunner) return leftRunner ? 1 : -1;
+				bool leftLauncher = string.Equals(leftRelative, "launcher.exe", StringComparison.OrdinalIgnoreCase);
+				bool rightLauncher = string.Equals(rightRelative, "launcher.exe", StringComparison.OrdinalIgnoreCase);
+				if (leftLauncher != rightLauncher) return leftLauncher ? 1 : -1;
 				return string.Compare(leftRelative, rightRelative, StringComparison.OrdinalIgnoreCase);
 			});
 			var applied = new List<AppliedFile>();

@@ -120,24 +120,24 @@ sealed class ClientFileCatalog
         if (ordered.Count == 0 || ordered.Count > 25000) throw new InvalidDataException("Quantidade de arquivos invalida.");
         StringBuilder builder = new StringBuilder("JALVALOR-FILES\n1\n"+version+"\n"+ordered.Count.ToString(CultureInfo.InvariantCulture)+"\n");
         foreach (string path in ordered) { ClientFileRecord file=entries[path]; builder.Append(file.Path).Append('\t').Append(file.Size.ToString(CultureInfo.InvariantCulture)).Append('\t').Append(file.Sha256).Append('\n'); }
-        string unsigned = builder.ToString(); string binaryOutput;
+        string unsigned = builder.ToString(); string signed;
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
         {
             rsa.PersistKeyInCsp = false;
             rsa.FromXmlString(File.ReadAllText(privateKeyPath));
             // Signing is refused unless the key matches the embedded public key.
             if (rsa.ToXmlString(false).Trim() != PublicKey().Trim()) throw new CryptographicException("Chave privada diferente da chave oficial.");
-            binaryOutput = unsigned + "SIGNATURE\t" + Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(unsigned), CryptoConfig.MapNameToOID("SHA256"))) + "\n";
+            signed = unsigned + "SIGNATURE\t" + Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(unsigned), CryptoConfig.MapNameToOID("SHA256"))) + "\n";
         }
         // Parsing the signed text before writing means a catalog that fails verification or lacks
         // required files is never saved.
-        Parse(binaryOutput);
+        Parse(signed);
         bool binaryCatalog = entries.ContainsKey("data/core.pak");
         string output = Path.Combine(root, binaryCatalog ? RelativePath : LegacyRelativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(output));
         // Written to a .partial file and then swapped in, so a failed write leaves the old catalog
         // in place. Exclude skips .partial files, so leftovers are never cataloged.
-        string tmp = output + ".partial"; if (binaryCatalog) PakCatalog.Write(tmp, binaryOutput); else File.WriteAllText(tmp, binaryOutput, new UTF8Encoding(false));
+        string tmp = output + ".partial"; if (binaryCatalog) PakCatalog.Write(tmp, signed); else File.WriteAllText(tmp, signed, new UTF8Encoding(false));
         if (File.Exists(output)) File.Replace(tmp,output,null); else File.Move(tmp,output);
     }
     static void Collect(string root, string directory, List<string> paths)
